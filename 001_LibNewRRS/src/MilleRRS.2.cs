@@ -6,6 +6,8 @@ using Microsoft.Extensions.Logging;
 using NewRRS.Core.Extensions;
 using Npgsql;
 
+namespace LibNewRRS;
+
 public partial class MilleRRS : RRS
 {
     private static string EscapeSqlLiteral(string value)

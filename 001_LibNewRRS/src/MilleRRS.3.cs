@@ -5,8 +5,11 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using NewRRS;
+using NewRRS.Core.Extensions;
 using Npgsql;
 using NpgsqlTypes;
+
+namespace LibNewRRS;
 
 public partial class MilleRRS : RRS
 {

@@ -15,8 +15,7 @@ using Newtonsoft.Json;
 using System.Globalization;
 using System.Diagnostics.Tracing;
 using Microsoft.Extensions.Logging;
-using NewRRS.ProtoCode;
-
+namespace LibNewRRS;
 
 public partial class MilleRRS : RRS
 {

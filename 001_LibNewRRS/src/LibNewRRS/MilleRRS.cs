@@ -1,6 +1,5 @@
 using CSharpVitamins;
 using LibNewRRS;
-using MillewinDB;
 using NewRRS;
 using Npgsql;
 using NpgsqlTypes;
@@ -15,9 +14,12 @@ using System.Text;
 using System.Threading.Tasks;
 
 namespace LibNewRRS {
-    public class MilleRRS : RRS {
+    public partial class MilleRRS : RRS {
         private NpgsqlConnection connection;
         public string UserId;
+        public MilleRRS(NpgsqlConnection connection, Microsoft.Extensions.Logging.ILogger logger) : base(connection, logger, DB_TYPE.MILLE) {
+            this.connection = connection;
+        }
         public async override Task<Box> set_user_data(Box b) {
             Box return_value = new Box();
 

@@ -9,7 +9,7 @@ using NewRRS;
 using Npgsql;
 using NpgsqlTypes;
 using static Google.Protobuf.WellKnownTypes.Field.Types;
-namespace LibNewRRS_net;
+namespace LibNewRRS;
 public partial class MilleRRS :RRS  {
 
         // ---------------------------------------------
