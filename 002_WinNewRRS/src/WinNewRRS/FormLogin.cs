@@ -16,15 +16,15 @@ namespace WinNewRRS
 
         /// <summary>
         /// The component's ProgID is read through Tools.getValueFromReg under the name
-        /// class_NewRRSCom. If it is not registered, GetTypeFromProgID returns null and
-        /// CreateInstance throws, so the form fails to load.
+        /// class_NewRRSCom. If no class answers to it, CreateObject throws, so the form fails to
+        /// load.
         /// </summary>
         private void FormLogin_Load(object sender, EventArgs e)
         {
             string class_NewRRS;
             class_NewRRS = Tools.getValueFromReg("", "class_NewRRSCom", "SyncNewRRSExe.class");
-            NewRRS = Type.GetTypeFromProgID(class_NewRRS);
-            NewRRSApp = Activator.CreateInstance(NewRRS);
+            NewRRSApp = Microsoft.VisualBasic.Interaction.CreateObject(class_NewRRS);
+            NewRRS = NewRRSApp.GetType();
             // Only the cloud login button is reachable, because the backup and restore buttons
             // start hidden.
             btRestore.Visible = false;

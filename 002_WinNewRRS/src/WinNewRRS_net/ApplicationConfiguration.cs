@@ -10,7 +10,6 @@ namespace WinNewRRS_net
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.SetHighDpiMode(HighDpiMode.SystemAware);
             }
     }
 }
