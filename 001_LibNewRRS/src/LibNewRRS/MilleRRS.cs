@@ -109,11 +109,13 @@ namespace LibNewRRS {
                                 command.Parameters.AddWithValue($"@userid", b.Parameters["pa_medi"]);
 
                                 await command.ExecuteNonQueryAsync();
+                                command.Parameters.Clear();
 
 
                                 List<string> toUpdate = new List<string> { "codice_regionale", "ut_usl", "distretto_usl", "ut_cf", "indirizzo", "citta", "data_upd", "mw_attivazione", "abilitazione" };
 
                                 query = "UPDATE users SET " + string.Join(", ", toUpdate.Select((col, i) => $"{col} = @param{i}")) + $", time_last = now_ts() WHERE data_upd < @data_upd AND userid = @userid";
+                                command.CommandText = query;
 
                                 for (int i = 0; i < toUpdate.Count; i++) {
                                     var col = toUpdate[i];
@@ -162,13 +164,14 @@ namespace LibNewRRS {
                     var reader = await command.ExecuteReaderAsync();
                     await reader.ReadAsync();
 
-                    if (reader.HasRows) {
+                    if (!reader.IsDBNull(0)) {
 
                         string requestedPrivacyLevel = reader.GetString(0);
 
                         if (requestedPrivacyLevel == "1") {
                             return_value.Parameters["result"] = "privacy";
                         }
+                        reader.Close();
 
                     } else {  // mwcode does not exists
 
