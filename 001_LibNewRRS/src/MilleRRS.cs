@@ -383,7 +383,7 @@ public partial class MilleRRS : RRS
                     }
                     else if (table == "active_patients")
                     {
-                        wsql                        = "SELECT l.codice from pazienti l, nos_002 n where l.codice = n.codice and n.pa_drevoca is null and n.pa_medi = @pa_medi";
+                        wsql                        = "SELECT a.codice from pazienti a, nos_002 n where a.codice = n.codice and n.pa_drevoca is null and n.pa_medi = @pa_medi";
                     }
                     else if (table == "delstory")
                     {
@@ -409,7 +409,7 @@ public partial class MilleRRS : RRS
                         string quoted_table         = new NpgsqlCommandBuilder().QuoteIdentifier(table);
                         if (fk.Contains("codice") )
                         {
-                            wsql                    = $"select codice, rowid from {quoted_table} c, nos_002 n  where c.codice = n.codice and n.pa_medi = @pa_medi;";
+                            wsql                    = $"select c.codice, rowid from {quoted_table} c, nos_002 n  where c.codice = n.codice and n.pa_medi = @pa_medi;";
                             wsql_rt                 = "";
                         }
                         else
