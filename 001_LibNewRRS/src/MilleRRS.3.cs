@@ -340,7 +340,7 @@ public partial class MilleRRS : RRS
                     // it.
                     duplicated_on_DB[reader.GetString(5)] = reader.GetString(4);
                     LogDebug(
-                        $"Duplicated patients between the database: {reader.GetString(0)} {reader.GetString(1)} | {reader.GetString(2)} {reader.GetString(3)}   {reader.GetString(4)}  -   {reader.GetString(5)} {reader.GetString(6)}  -  {reader.GetString(7)} ");
+                        $"Duplicated patients between the database: {reader.GetString(0)} {reader.GetString(1)} | {reader.GetString(2)} {reader.GetString(3)}   {reader.GetString(4)}  -   {reader.GetString(5)} {reader.GetDateTime(6)}  -  {reader.GetDateTime(7)} ");
 
                     // In the local code set, the received code is swapped for the stored one.
                     codes.Remove(reader.GetString(5));
@@ -447,7 +447,7 @@ public partial class MilleRRS : RRS
                                             $@"UPDATE {table}_memory as c SET patient_id = '{t.Value.StringToHex()}'
                                                      where c.patient_id = '{t.Key.StringToHex()}' AND ( {string.Join(" AND ", keys.Where(key => key != null).Select(key => $"c.{key}"))} )
                                                      IN ( SELECT ({string.Join(" AND ", keys.Where(key => key != null).Select(key => $"m.{key}"))}) FROM {table}_memory m LEFT JOIN {table}_memory c ON {string.Join(" AND ", keys.Where(key => key != null).Select(key => $"m.{key} = c.{key}"))}
-                                                     AND   c.patient_id ='{t.Value.StringToHex()}' WHERE c.patient_id is null and '{t.Key.StringToHex()}');"; //aggiorno i riferimento se non presente paziente per nuovo storico riferimento spedito
+                                                     AND   c.patient_id ='{t.Value.StringToHex()}' WHERE c.patient_id is null and m.patient_id = '{t.Key.StringToHex()}');"; //aggiorno i riferimento se non presente paziente per nuovo storico riferimento spedito
                                     swap.CommandText = ddl;
                                     await swap.ExecuteNonQueryAsync();
 
@@ -480,7 +480,7 @@ public partial class MilleRRS : RRS
                                     // delete below runs for them.
                                     if (columns.Contains("codice"))
                                     {
-                                        fldlist.Remove("date_upd");
+                                        fldlist.Add("data_upd");
 
                                         // For a table with a composite key, or for delstory, the
                                         // dropped code's rows are first moved to the survivor, but
@@ -522,7 +522,7 @@ public partial class MilleRRS : RRS
                                                              WHERE x.codice = @dup_key ) AS m WHERE c.codice = @dup_value and m.data_upd > c.data_upd;";  //aggiorno il contenuto delle tabelle mancanti se ultima modifica presente nel device è più  recente 
                                         }
 
-                                        fldlist.Remove("date_upd");
+                                        fldlist.Remove("data_upd");
                                         swap.CommandText = ddl;
                                         await swap.ExecuteNonQueryAsync();
                                     }
@@ -698,7 +698,7 @@ public partial class MilleRRS : RRS
                     while (reader.Read())
                     {
                         gocheck = false;
-                        LogError($"Different records on {table} key: {string.Join(",", keys.Where(key => key != null).Select(key => $"{key}='{reader[key]}'"))}");
+                        LogError($"Different records on {table} key: {string.Join(",", keys.Where(key => key != null).Select(key => $"{key}='{reader[$"m_{key}"]}'"))}");
 
                         foreach (var column in fld)
                         {
