@@ -31,6 +31,7 @@ public partial class MilleRRS : RRS
         try
         {
             if (b.Codes.Keys.Count == 0) {
+                transaction?.Dispose();
                 return return_value;
             }
             flag_all_data = !b.Codes.Any(code => !string.IsNullOrEmpty(code.Value));

@@ -88,8 +88,9 @@ public class PatientTests : DbTest
     }
 
     [Fact]
-    public async Task emit_patients_of_no_patient_sends_nothing()
+    public async Task emit_patients_of_no_patient_sends_nothing_and_ends_its_transaction()
     {
+        Assert.Empty((await Rrs.emit_patients(Emit())).Data);
         Assert.Empty((await Rrs.emit_patients(Emit())).Data);
     }
 
