@@ -15,6 +15,7 @@ using Newtonsoft.Json;
 using System.Globalization;
 using System.Diagnostics.Tracing;
 using Microsoft.Extensions.Logging;
+
 namespace LibNewRRS;
 
 public partial class MilleRRS : RRS
