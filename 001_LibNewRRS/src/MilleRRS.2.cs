@@ -63,7 +63,7 @@ public partial class MilleRRS : RRS
                             string columnsf =  columns.Replace(",", ",f.");
                             columnsf = columnsf.Replace("f.time_last", " now()::timestamptz AT TIME ZONE 'Europe/Rome'");
                             columnsf = "f." + columnsf; 
-                            select = $@"WITH codice_filtri (codice_filtrato, time_last) AS (VALUES {string.Join(",", b.Codes.Select(code => $"('{code.Key.StringToHex()}', {(string.IsNullOrEmpty(code.Value) ? "null::timestamptz" : "'" + EscapeSqlLiteral(code.Value) + "'::timestamptz")})"))}) 
+                            select = $@"WITH codice_filtri (codice_filtrato, time_last) AS (VALUES {string.Join(",", b.Codes.Select(code => $"('{EscapeSqlLiteral(code.Key)}', {(string.IsNullOrEmpty(code.Value) ? "null::timestamptz" : "'" + EscapeSqlLiteral(code.Value) + "'::timestamptz")})"))}) 
                                                                 SELECT DISTINCT {columnsf}
                                                                 FROM 
                                                                     {table} f
@@ -389,7 +389,7 @@ public partial class MilleRRS : RRS
                 command = GetNpgsqlCommand("");
                 using (command)
                 {
-                    foreach (var eltable in tables)
+                    foreach (var eltable in return_value.Data.Keys)
                     {
                         var table = eltable;
                         var ddl = DB.get_DDL_PostgresTemporary(table);

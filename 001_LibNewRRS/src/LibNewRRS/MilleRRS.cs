@@ -278,7 +278,7 @@ namespace LibNewRRS {
                         using var reader = await command.ExecuteReaderAsync();
 
                         while (await reader.ReadAsync()) {
-                            return_value.Parameters[reader.GetString(1)] = reader.GetString(0);
+                            return_value.Parameters[reader.GetString(1)] = reader.IsDBNull(0) ? "" : reader.GetString(0);
                         }
                     }
                 } else if (Tools.checkTableExists(connection, "users")) {

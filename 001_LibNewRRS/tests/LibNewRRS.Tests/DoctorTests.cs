@@ -17,7 +17,7 @@ public class DoctorTests : DbTest
 
     private void User(string userid, string tipo = "T", string sono_ospite = "N", string accesso_pubblico = "A", string cognome = "ROSSI") =>
         Exec($@"INSERT INTO users (userid, pa_medi, nomeuser, cognomeuser, tipo_utente, sono_ospite, accesso_pubblico, ut_cf)
-                VALUES ('{userid}', '{userid}', 'MARIO', '{cognome}', '{tipo}', '{sono_ospite}', '{accesso_pubblico}', 'CF{userid}')");
+                VALUES ('{userid}', '{userid}', 'MARIO', '{cognome}', '{tipo}', '{sono_ospite}', {(accesso_pubblico == null ? "NULL" : $"'{accesso_pubblico}'")}, 'CF{userid}')");
 
     [Fact]
     public async Task set_user_data_inserts_a_new_doctor()
@@ -101,15 +101,18 @@ public class DoctorTests : DbTest
     {
         User("0000001", accesso_pubblico: "A");
         User("0000002", accesso_pubblico: "A");
-        User("0000003", accesso_pubblico: "B");
+        User("0000003", accesso_pubblico: null);
+        User("0000004", accesso_pubblico: null);
         Exec("INSERT INTO users_accessi_pubblici VALUES ('0000001', 'R1'), ('0000003', 'R1'), ('0000002', 'R2')");
 
         var network = await Rrs.get_list_doctors(Box("rete", "S", "userid", "0000001"));
         Exec("DROP TABLE users_accessi_pubblici");
         var practice = await Rrs.get_list_doctors(Box("rete", "S", "userid", "0000001"));
+        var no_practice = await Rrs.get_list_doctors(Box("rete", "S", "userid", "0000003"));
 
-        Assert.Equal(new Dictionary<string, string> { ["0000001"] = "A", ["0000003"] = "B" }, network.Parameters);
+        Assert.Equal(new Dictionary<string, string> { ["0000001"] = "A", ["0000003"] = "" }, network.Parameters);
         Assert.Equal(new Dictionary<string, string> { ["0000001"] = "A", ["0000002"] = "A" }, practice.Parameters);
+        Assert.Equal(new Dictionary<string, string> { ["0000003"] = "", ["0000004"] = "" }, no_practice.Parameters);
     }
 
     [Fact]

@@ -52,6 +52,7 @@ public class PatientTests : DbTest
         var result = await Rrs.emit_patients(Emit(("P1", "2026-03-01 00:00:00"), ("P2", "")));
 
         Assert.Equal(new[] { "P2" }, Keys(result, "pazienti"));
+        Assert.Equal(new[] { "FP2" }, Keys(result, "famiglie"));
         Assert.Equal(new[] { "R1", "R3" }, Keys(result, "cart_terap", 1));
     }
 
@@ -79,12 +80,16 @@ public class PatientTests : DbTest
 
         var result = await Rrs.emit_patients(Emit(("P1", "")));
         var sent = await Rrs.emit_patients(unchecked_);
+        var no_prescriptions = Emit(("P1", ""));
+        no_prescriptions.Parameters["SyncPrescriptionsEnabled"] = "no";
+        no_prescriptions = await Rrs.emit_patients(no_prescriptions);
 
         Assert.Equal("MaxSizeExceed", result.Parameters["Error"]);
         Assert.Empty(result.Data);
         Assert.Empty(result.Codes);
         Assert.Contains(Log.Messages(LogLevel.Error), m => m.StartsWith("patient code: 'P1', cart_terap: 2 records, size:"));
         Assert.Equal(new[] { "P1" }, Keys(sent, "pazienti"));
+        Assert.Equal("MaxSizeExceed", no_prescriptions.Parameters["Error"]);
     }
 
     [Fact]
