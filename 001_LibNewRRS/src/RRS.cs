@@ -5,10 +5,9 @@ using Npgsql;
 namespace LibNewRRS;
 
 /// <summary>
-/// The database that the jobs run on: the practice's PostgreSQL database (MILLE) or another SQL
-/// database, where get_rowid_of_records_changed reads changes from the reception tokens.
+/// The database that the jobs run on: the practice's PostgreSQL database (MILLE).
 /// </summary>
-public enum DB_TYPE { MILLE, SQL }
+public enum DB_TYPE { MILLE }
 
 /// <summary>
 /// Base of the data layers that the sync server calls: one Box in, one Box out for each job, on
