@@ -454,7 +454,7 @@ public partial class MilleRRS : RRS
             await transaction.RollbackAsync();
             }
             LogMultiLineError("Emit_patients", ex.Message, $"sql_copy:{sql_copy} Command: " + command?.CommandText, ex.StackTrace.ToString() + ex.Data?.ToString());
-            throw ex;
+            throw;
         }
         return return_value;
     }

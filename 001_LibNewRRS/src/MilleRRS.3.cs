@@ -445,8 +445,8 @@ public partial class MilleRRS : RRS
                                     fldlist.Add("date_upd");
                                     ddl =
                                             $@"UPDATE {table}_memory as c SET patient_id = '{t.Value.StringToHex()}'
-                                                     where c.patient_id = '{t.Key.StringToHex()}' AND ( {string.Join(" AND ", keys.Where(key => key != null).Select(key => $"c.{key}"))} )
-                                                     IN ( SELECT ({string.Join(" AND ", keys.Where(key => key != null).Select(key => $"m.{key}"))}) FROM {table}_memory m LEFT JOIN {table}_memory c ON {string.Join(" AND ", keys.Where(key => key != null).Select(key => $"m.{key} = c.{key}"))}
+                                                     where c.patient_id = '{t.Key.StringToHex()}' AND ( {string.Join(",", keys.Where(key => key != null).Select(key => $"c.{key}"))} )
+                                                     IN ( SELECT {string.Join(",", keys.Where(key => key != null).Select(key => $"m.{key}"))} FROM {table}_memory m LEFT JOIN {table}_memory c ON {string.Join(" AND ", keys.Where(key => key != null).Select(key => $"m.{key} = c.{key}"))}
                                                      AND   c.patient_id ='{t.Value.StringToHex()}' WHERE c.patient_id is null and m.patient_id = '{t.Key.StringToHex()}');"; //aggiorno i riferimento se non presente paziente per nuovo storico riferimento spedito
                                     swap.CommandText = ddl;
                                     await swap.ExecuteNonQueryAsync();
@@ -682,15 +682,14 @@ public partial class MilleRRS : RRS
                 // gocheck is reset for each table, so the "identicals" log covers this table only.
                 gocheck = true;
                 // A row is reported when it has the same keys as a stored row and differs in any
-                // compared column. Because "!=" with NULL yields NULL, a column that is NULL on
-                // either side does not make the row count as different. The timestamp columns were
+                // compared column, a NULL on one side only included. The timestamp columns were
                 // removed from fld, so they never count.
                 query =
                     $"SELECT {string.Join(",", fld.Where(key => key != null).Select(key => $"m.{key} AS m_{key}"))} , " +
                     $"{string.Join(",", fld.Where(key => key != null).Select(key => $"c.{key} AS c_{key}"))} " +
                     $" from {table} AS c JOIN {table}_memory m ON " +
                     $"  {string.Join(" AND ", keys.Select(key => $"c.{key} = m.{key}"))} \r\n" +
-                    $" WHERE  {string.Join(" OR ", fld.Where(key => key != null).Select(key => $"m.{key} != c.{key}"))};";
+                    $" WHERE  {string.Join(" OR ", fld.Where(key => key != null).Select(key => $"m.{key} IS DISTINCT FROM c.{key}"))};";
 
                 swap.CommandText = query;
                 using (NpgsqlDataReader reader = await swap.ExecuteReaderAsync())

@@ -75,7 +75,7 @@ public partial class MilleRRS :RRS  {
                         {
                             filtro_i_miei += ") ";
                         }
-                        if ( solo_attivi.ToUpper() != "YES" || solo_attivi.ToUpper() != "SI")
+                        if ( solo_attivi.ToUpper() != "YES" && solo_attivi.ToUpper() != "SI")
                         {
                             filtro_i_miei += " AND pazienti.pa_convenzione in ('S', 'E') ";
                         }
@@ -154,7 +154,7 @@ public partial class MilleRRS :RRS  {
                         {
                             filtro_i_miei += " AND u.userid <> u1.userid ";
                         }
-                        if ( solo_attivi.ToUpper() != "YES" || solo_attivi.ToUpper() != "SI")
+                        if ( solo_attivi.ToUpper() != "YES" && solo_attivi.ToUpper() != "SI")
                         {
                             filtro_i_miei += " AND p.pa_convenzione in ('S', 'E') ";
                         }
@@ -238,12 +238,12 @@ public partial class MilleRRS :RRS  {
                     }
                     if (b.Parameters.Keys.Contains("orderby"))
                     {
-                        order_by_pipe = "ORDER BY " + b.Parameters["orderby"];
+                        order_by_pipe = "ORDER BY " + string.Join(",", b.Parameters["orderby"].Split(',').Select(column => new NpgsqlCommandBuilder().QuoteIdentifier(column.Trim())));
                     }
                     if (b.Parameters.Keys.Contains("columns"))
                     {
-                        // SELECT columns from joint tables , here i have to use columns passed from the gui
-                        sql_copy = String.Format("COPY (SELECT {0} FROM {1} WHERE ({2}) in ( {3} ) {4} ) TO STDOUT ", b.Parameters["columns"], table, string.Join(",",keys), codes_pipe, order_by_pipe);
+                        // SELECT columns from joint tables , here i have to use columns passed from the gui, each quoted as a column name
+                        sql_copy = String.Format("COPY (SELECT {0} FROM {1} WHERE ({2}) in ( {3} ) {4} ) TO STDOUT ", string.Join(",", b.Parameters["columns"].Split(',').Select(column => new NpgsqlCommandBuilder().QuoteIdentifier(column.Trim()))), table, string.Join(",",keys), codes_pipe, order_by_pipe);
                     }
                     else
                     {
@@ -312,7 +312,7 @@ public partial class MilleRRS :RRS  {
                     string[] keys = DB.get_Table_Keys(table);
                     string[]  cols = columns.Split(',');
                     command.CommandText = $"SELECT {string.Join(",", cols.Where(key => key != null).Select(key => "m." + key +" AS m_" + key))} , {string.Join(",", cols.Where(key => key != null).Select(key => "c." + key +" AS c_" + key))} from {table} AS c JOIN {table}_memory m ON   {string.Join(" AND ", keys.Select(key => "c." + key + " = m." + key))} " +
-                                                    $@"WHERE  {string.Join(" OR ", cols.Where(key => key != null).Select(key => "m." + key + " != c." + key))};";
+                                                    $@"WHERE  {string.Join(" OR ", cols.Where(key => key != null).Select(key => "m." + key + " IS DISTINCT FROM c." + key))};";
 
                     NpgsqlDataReader reader = await command.ExecuteReaderAsync();
                     while (reader.Read())

@@ -125,14 +125,15 @@ public class PatientTests : DbTest
     public async Task check_patients_logs_the_received_rows_that_differ_or_are_new()
     {
         Patient("P1", "D1", cf: CF);
-        Exec("INSERT INTO cart_terap (codice, rowid, pb_code) VALUES ('P1', 'R1', 'PB1')");
+        Exec("INSERT INTO cart_terap (codice, rowid, pb_code) VALUES ('P1', 'R1', 'PB1'), ('P1', 'R3', NULL)");
 
         var result = await Rrs.check_patients(Received(ReceivedPatient("P1", "BIANCHI", CF),
-            "INSERT INTO rx_cart_terap (codice, rowid, pb_code) VALUES ('P1', 'R1', 'PB1'), ('P1', 'R2', 'PB2')"));
+            "INSERT INTO rx_cart_terap (codice, rowid, pb_code) VALUES ('P1', 'R1', 'PB1'), ('P1', 'R2', 'PB2'), ('P1', 'R3', 'PB3')"));
 
         Assert.Equal(("0", "0"), (result.Parameters["CountDupPatOnMem"], result.Parameters["CountDupPatBetweenDB"]));
         Assert.Contains("Different records on pazienti key: codice='P1'", Errors);
         Assert.Contains("New records on cart_terap key: codice='P1',rowid='R2'", Errors);
+        Assert.Contains("Different records on cart_terap key: codice='P1',rowid='R3'", Errors);
         Assert.DoesNotContain(Errors, m => m.Contains("rowid='R1'"));
         Assert.Contains("Tables: cart_certif identicals", Log.Messages(LogLevel.Debug));
     }
@@ -178,8 +179,8 @@ public class PatientTests : DbTest
         Exec("INSERT INTO autorizzazioni VALUES ('P1', '1', 'titolare', '1')");
     }
 
-    private async Task<List<string[]>> Download(string h12, string cognome = "") =>
-        Rows((await Rrs.get_download_patients_list(Box("pa_medi", "D1", "H12", h12, "cognome", cognome, "nome", "", "codice_fiscale", ""))).Data["list_patients"])
+    private async Task<List<string[]>> Download(string h12, string cognome = "", string lp = "NO") =>
+        Rows((await Rrs.get_download_patients_list(Box("pa_medi", "D1", "H12", h12, "cognome", cognome, "nome", "", "codice_fiscale", "", "LP", lp))).Data["list_patients"])
             .OrderBy(r => r[5]).ToList();
 
     [Fact]
@@ -192,6 +193,9 @@ public class PatientTests : DbTest
         Assert.Equal(new[] { "1", "ROSSI MARIO", "01/01/1970", CF, "NERI ANNA", "P1", "D2", "" }, others.Single());
         Assert.Equal(new[] { "P1", "P2" }, (await Download("SI")).Select(r => r[5]));
         Assert.Equal(new[] { "P2" }, (await Download("SI", "BIA")).Select(r => r[5]));
+        Exec("UPDATE pazienti SET pa_convenzione = 'N' WHERE codice = 'P2'");
+        Assert.Equal(new[] { "P1" }, (await Download("SI")).Select(r => r[5]));
+        Assert.Equal(new[] { "P1", "P2" }, (await Download("SI", lp: "yes")).Select(r => r[5]));
     }
 
     [Fact]
@@ -204,5 +208,8 @@ public class PatientTests : DbTest
 
         Assert.Equal(new[] { "1", "ROSSI MARIO", "01/01/1970", CF, "NERI ANNA", "P1", "D2", "" }, others.Single());
         Assert.Equal(new[] { "P1", "P2" }, (await Download("SI")).Select(r => r[5]));
+        Exec("UPDATE pazienti SET pa_convenzione = 'N' WHERE codice = 'P2'");
+        Assert.Equal(new[] { "P1" }, (await Download("SI")).Select(r => r[5]));
+        Assert.Equal(new[] { "P1", "P2" }, (await Download("SI", lp: "SI")).Select(r => r[5]));
     }
 }

@@ -97,12 +97,13 @@ public class RecordsTests : DbTest
         Patient("P2", "D1");
         var b = Box("table", "pazienti");
         b.Data["pazienti"] = Copy("SELECT codice, cognome, 'ANNA'::varchar, nascita, codice_fiscale, comune_di_nascita, pa_convenzione, decesso, data_upd, time_last FROM pazienti WHERE codice = 'P1' " +
-                                  "UNION ALL SELECT 'P9', cognome, nome, nascita, codice_fiscale, comune_di_nascita, pa_convenzione, decesso, data_upd, time_last FROM pazienti WHERE codice = 'P2'");
+                                  "UNION ALL SELECT 'P9', cognome, nome, nascita, codice_fiscale, comune_di_nascita, pa_convenzione, decesso, data_upd, time_last FROM pazienti WHERE codice = 'P2' " +
+                                  "UNION ALL SELECT codice, cognome, nome, nascita, 'CF2', comune_di_nascita, pa_convenzione, decesso, data_upd, time_last FROM pazienti WHERE codice = 'P2'");
 
         await Rrs.check_table(b);
 
         var errors = Log.Messages(Microsoft.Extensions.Logging.LogLevel.Error).ToList();
-        Assert.Equal(new[] { "Different records on pazienti key: codice: 'P1'", "New records on pazienti key: codice: 'P9'" }, errors);
+        Assert.Equal(new[] { "Different records on pazienti key: codice: 'P1'", "Different records on pazienti key: codice: 'P2'", "New records on pazienti key: codice: 'P9'" }, errors.Order());
         Assert.Contains("differente field pazienti_memory, column nome : 'ANNA'", Log.Messages(Microsoft.Extensions.Logging.LogLevel.Debug));
     }
 

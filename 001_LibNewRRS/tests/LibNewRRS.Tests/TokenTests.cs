@@ -119,6 +119,29 @@ public class TokenTests : DbTest
     }
 
     [Fact]
+    public async Task check_received_tokens_with_the_interval_deletes_only_the_tokens_it_reports()
+    {
+        var recent = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss");
+        var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+        NewRRS.Settings.global.NEWRRS_INTERVAL_TOKENS_DELETE = "30 days";
+        foreach (var check in new Func<NewRRS.Box, Task<NewRRS.Box>>[] { Rrs.check_received_tokens, Rrs.old_check_received_tokens })
+        {
+            Exec("DELETE FROM gettoni");
+            foreach (var (id, time) in new[] { ("S1", "2026-01-01"), ("S2", "2026-02-01"), ("S3", recent), ("S4", now) })
+                Token(id, "R", "1", "D1", time);
+            var b = Box("tipo", "1");
+            b.Data["gettoni"] = Received("S1@2026-01-01", "S2@2026-02-01", $"S3@{recent}", $"S4@{now}");
+            var before = Column("SELECT gettone_id FROM gettoni");
+
+            var result = await check(b);
+
+            var deleted = before.Except(Column("SELECT gettone_id FROM gettoni")).Select(t => $"'{t}'");
+            Assert.Equal(deleted, result.Parameters["removed_tokens"].Split(','));
+            Assert.Contains("S3", Column("SELECT gettone_id FROM gettoni"));
+        }
+    }
+
+    [Fact]
     public async Task check_received_tokens_with_no_valid_sync_token_gives_the_1800_sentinel()
     {
         Token("E1", "E", "1", "D1", "2026-01-01");
