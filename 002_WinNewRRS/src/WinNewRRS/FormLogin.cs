@@ -54,28 +54,38 @@ namespace WinNewRRS
             Application.DoEvents();
             // The component only ever receives the scrambled password, never the typed text.
             string sPwdCrypt = SyncRRS_New.Norritix32W0.rrs_pwd_crypt(mPwd);
-            await Task.Run(() =>
+            bool bCompletato = false;
+            try
             {
-                NewRRS.InvokeMember("login", System.Reflection.BindingFlags.InvokeMethod, null, NewRRSApp, new object[] { mUserName, sPwdCrypt, "milleps" });
-                // getState returning "1" means the job is still running; any other value, or null,
-                // ends the wait. With 5-second polls, a job finishing after 12 s is seen at about
-                // 15 s. The loop has no other exit.
-                while (true)
+                await Task.Run(() =>
                 {
-                    var mR = NewRRS.InvokeMember("getState", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.GetProperty, null, NewRRSApp, null);
-                    if (mR?.ToString() != "1") break;
-                    // This sleep runs on a pool thread inside Task.Run, so the window stays
-                    // responsive.
-                    System.Threading.Thread.Sleep(5000);
-                }
-                return;
-            });
+                    NewRRS.InvokeMember("login", System.Reflection.BindingFlags.InvokeMethod, null, NewRRSApp, new object[] { mUserName, sPwdCrypt, "milleps" });
+                    // getState returning "1" means the job is still running; any other value, or null,
+                    // ends the wait. With 5-second polls, a job finishing after 12 s is seen at about
+                    // 15 s. The loop has no other exit.
+                    while (true)
+                    {
+                        var mR = NewRRS.InvokeMember("getState", System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.GetProperty, null, NewRRSApp, null);
+                        if (mR?.ToString() != "1") break;
+                        // This sleep runs on a pool thread inside Task.Run, so the window stays
+                        // responsive.
+                        System.Threading.Thread.Sleep(5000);
+                    }
+                    return;
+                });
+                bCompletato = true;
+            }
+            catch (Exception err)
+            {
+                MessageBox.Show(err.Message, "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
             btBackup.Enabled = true;
             button1.Enabled = true;
             tbPassword.Enabled = true;
             tbUserName.Enabled = true;
             Cursor.Current = Cursors.Default;
             Application.DoEvents();
+            if (!bCompletato) return;
             MessageBox.Show("Scarico in locale del medico: " + mUserName + " completata con successo.\n\rLa password locale del medico è uguale a quella del cloud.", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Information);
             Close();
         }
@@ -102,6 +112,7 @@ namespace WinNewRRS
             tbUserName.Enabled = false;
             Cursor.Current = Cursors.WaitCursor;
             Application.DoEvents();
+            bool bCompletato = false;
             try
             {
                 sBackupPath = "";
@@ -129,6 +140,7 @@ namespace WinNewRRS
                     }
                     return;
                 });
+                bCompletato = true;
             }
             catch (Exception err)
             {
@@ -140,6 +152,7 @@ namespace WinNewRRS
             tbUserName.Enabled = true;
             Cursor.Current = Cursors.Default;
             Application.DoEvents();
+            if (!bCompletato) return;
             MessageBox.Show("Scarico in locale del medico: " + mUserName + " completata con successo.\n\rLa password locale del medico è uguale a quella del cloud.", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Information);
             Close();
         }
@@ -186,6 +199,7 @@ namespace WinNewRRS
             tbUserName.Enabled = false;
             Cursor.Current = Cursors.WaitCursor;
             Application.DoEvents();
+            bool bCompletato = false;
             try
             {
                 // The path passed to Restore is the current text of the user-name box.
@@ -201,6 +215,7 @@ namespace WinNewRRS
                     }
                     return;
                 });
+                bCompletato = true;
             }
             catch (Exception err)
             {
@@ -212,6 +227,7 @@ namespace WinNewRRS
             tbUserName.Enabled = true;
             Cursor.Current = Cursors.Default;
             Application.DoEvents();
+            if (!bCompletato) return;
             MessageBox.Show("Restore in locale del medico: " + mUserName + " completata con successo.\n\rLa password locale del medico è uguale a quella del backup.", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Information);
             Close();
         }

@@ -94,6 +94,30 @@ namespace WinNewRRS.Tests
             Assert.Equal(new[] { Success }, messages);
         }
 
+        /// <summary>A sync component whose sign-in fails, as with wrong credentials.</summary>
+        [System.Runtime.InteropServices.ProgId("FailingSync.class")]
+        public class FailingSync
+        {
+            public void login(string user, string password, string app) => throw new InvalidOperationException("Credenziali errate");
+        }
+
+        [Fact]
+        public void Sign_in_that_the_component_refuses_shows_the_error_and_keeps_the_form_open()
+        {
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\WinNewRRS"))
+                key.SetValue("class_NewRRSCom", "FailingSync.class");
+            try
+            {
+                var (messages, calls) = Run("mrossi", "segreta", "button1", 1);
+
+                Assert.Equal(new[] { new TargetInvocationException(null).Message }, messages);
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKey(@"Software\WinNewRRS");
+            }
+        }
+
         [Fact]
         public void Sign_in_without_a_password_shows_the_error_and_calls_nothing()
         {
