@@ -212,7 +212,10 @@ public partial class MilleRRS : RRS
                         // The delete takes the same tokens as the report above, so each token
                         // deleted is one the client is told to drop.
                         if (!String.IsNullOrEmpty(NewRRS.Settings.global.NEWRRS_INTERVAL_TOKENS_DELETE))
-                            command.CommandText = $@"delete from gettoni where origine = 'R' and gettone_id in (SELECT gettone_id FROM gettoni_memory WHERE time_rilascio <= NOW() - INTERVAL '{NewRRS.Settings.global.NEWRRS_INTERVAL_TOKENS_DELETE}' ORDER BY time_rilascio DESC OFFSET 1 ROW)";
+                        {
+                            command.CommandText = "delete from gettoni where origine = 'R' and gettone_id in (SELECT gettone_id FROM gettoni_memory WHERE time_rilascio <= NOW() - @interval::interval ORDER BY time_rilascio DESC OFFSET 1 ROW)";
+                            command.Parameters.AddWithValue("interval", NewRRS.Settings.global.NEWRRS_INTERVAL_TOKENS_DELETE);
+                        }
                         else
                             command.CommandText = "delete from gettoni where origine = 'R' and gettone_id in (SELECT  gettone_id  FROM gettoni_memory ORDER BY time_rilascio DESC offset 1 row)";
                         await command.ExecuteNonQueryAsync();
@@ -571,9 +574,12 @@ public partial class MilleRRS : RRS
                         return_value.Parameters["removed_tokens"] = string.Join(",", remove_tokens.Select(token => $"'{token}'"));
 
                         // Here the interval applies to the delete as well, so recent tokens beyond
-                        // the newest stay in gettoni; the delete takes the tokens reported above.
+                        // the newest stay in gettoni.
                         if (!String.IsNullOrEmpty(NewRRS.Settings.global.NEWRRS_INTERVAL_TOKENS_DELETE) && token_type != "2")
-                            command.CommandText = $@"delete from gettoni where origine = 'R' and gettone_id in (SELECT gettone_id FROM gettoni_memory WHERE time_rilascio <= NOW() - INTERVAL '{NewRRS.Settings.global.NEWRRS_INTERVAL_TOKENS_DELETE}' ORDER BY time_rilascio DESC OFFSET 1 ROW)";
+                        {
+                            command.CommandText = "delete from gettoni where origine = 'R' and gettone_id in (SELECT gettone_id FROM gettoni_memory WHERE time_rilascio <= NOW() - @interval::interval ORDER BY time_rilascio DESC OFFSET 1 ROW)";
+                            command.Parameters.AddWithValue("interval", NewRRS.Settings.global.NEWRRS_INTERVAL_TOKENS_DELETE);
+                        }
                         else
                             command.CommandText = "delete from gettoni where origine = 'R' and gettone_id in (SELECT  gettone_id  FROM gettoni_memory ORDER BY time_rilascio DESC offset 1 row)";
 

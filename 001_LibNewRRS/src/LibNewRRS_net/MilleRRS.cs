@@ -242,7 +242,7 @@ public partial class MilleRRS :RRS  {
                     }
                     if (b.Parameters.Keys.Contains("columns"))
                     {
-                        // SELECT columns from joint tables , here i have to use columns passed from the gui, each quoted as a column name
+                        // SELECT columns from joint tables , here i have to use columns passed from the gui
                         sql_copy = String.Format("COPY (SELECT {0} FROM {1} WHERE ({2}) in ( {3} ) {4} ) TO STDOUT ", string.Join(",", b.Parameters["columns"].Split(',').Select(column => new NpgsqlCommandBuilder().QuoteIdentifier(column.Trim()))), table, string.Join(",",keys), codes_pipe, order_by_pipe);
                     }
                     else
