@@ -102,13 +102,13 @@ namespace WinNewRRS.Tests
         }
 
         [Fact]
-        public void Sign_in_that_the_component_refuses_shows_the_error_and_keeps_the_form_open()
+        public void Sign_in_that_the_component_refuses_shows_the_error_and_not_the_success_message()
         {
             using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\WinNewRRS"))
                 key.SetValue("class_NewRRSCom", "FailingSync.class");
             try
             {
-                var (messages, calls) = Run("mrossi", "segreta", "button1", 1);
+                var (messages, _) = Run("mrossi", "segreta", "button1", 1);
 
                 Assert.Equal(new[] { new TargetInvocationException(null).Message }, messages);
             }
